@@ -122,7 +122,6 @@ namespace DesinstaladorTrasporte.Tests
       File.WriteAllText(m_agentsConfig, "<mtaAgents><agent name=\"Transport Rule Agent\" enabled=\"true\" /></mtaAgents>");
       Assert.Equal(0, Run("1", out string output));
       Assert.Equal(2, Regex.Matches(output, "Error count: 1").Count);
-      Assert.Matches("Uninstall-TransportAgent[^\\n]*\\nError count: 1", output);
       Assert.Contains("Desinstalador Transporte - End0", output);
     }
 

@@ -14,8 +14,6 @@ namespace System.Management.Automation.Runspaces
 {
   public class RunspaceConfiguration
   {
-    internal Boolean m_exchangeLoaded;
-
     public static RunspaceConfiguration Create()
     {
       return new RunspaceConfiguration();
@@ -32,7 +30,6 @@ namespace System.Management.Automation.Runspaces
         }
       }
       warning = null;
-      m_exchangeLoaded = true;
     }
   }
 
@@ -40,26 +37,19 @@ namespace System.Management.Automation.Runspaces
   {
     public static Runspace CreateRunspace(RunspaceConfiguration configuration)
     {
-      return new Runspace(configuration);
+      return new Runspace();
     }
   }
 
   public class Runspace
   {
-    private readonly RunspaceConfiguration m_configuration;
-
-    internal Runspace(RunspaceConfiguration configuration)
-    {
-      m_configuration = configuration;
-    }
-
     public void Open()
     {
     }
 
     public Pipeline CreatePipeline()
     {
-      return new Pipeline(m_configuration.m_exchangeLoaded);
+      return new Pipeline();
     }
 
     public void Close()
@@ -91,13 +81,6 @@ namespace System.Management.Automation.Runspaces
 
   public class Pipeline : IDisposable
   {
-    private readonly Boolean m_exchangeLoaded;
-
-    internal Pipeline(Boolean exchangeLoaded)
-    {
-      m_exchangeLoaded = exchangeLoaded;
-    }
-
     public List<Command> Commands { get; } = new List<Command>();
     public PipelineReader<object> Error { get; } = new PipelineReader<object>();
     public PipelineReader<PSObject> Output { get; } = new PipelineReader<PSObject>();
@@ -109,7 +92,7 @@ namespace System.Management.Automation.Runspaces
       foreach (Command command in Commands)
       {
         string name = command.m_text.Split(' ')[0];
-        if (!m_exchangeLoaded || (name != "Disable-TransportAgent" && name != "Uninstall-TransportAgent"))
+        if ((name != "Disable-TransportAgent") && (name != "Uninstall-TransportAgent"))
         {
           throw new InvalidOperationException("The term '" + name + "' is not recognized as the name of a cmdlet, function, script file, or operable program.");
         }
