@@ -289,15 +289,20 @@ namespace DesinstaladorTrasporte
               }
             }
 
-            pipeline.Dispose();
-            pipeline = null;
-
           }
           catch (Exception ex)
           {
             // A failing command is logged and the loop continues with the next one. The disable
             // step failing therefore does not stop the uninstall.
             Output("Exception = " + ex.Message.ToString());
+          }
+          finally
+          {
+            if (pipeline != null)
+            {
+              pipeline.Dispose();
+              pipeline = null;
+            }
           }
 
           command = null;
