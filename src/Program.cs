@@ -280,11 +280,9 @@ namespace DesinstaladorTrasporte
             // loop through each output object item
             foreach (PSObject Item in out_list)
             {
-              int i = 0;
               // read property by property
               foreach (PSPropertyInfo psproperty in Item.Properties)
               {
-                i++;
                 Output(psproperty.Name + " = " + psproperty.Value);
               }
             }
