@@ -100,7 +100,7 @@ namespace DesinstaladorTrasporte
       }
       catch (Exception ex)
       {
-        Output("Exception = " + ex.Message.ToString());
+        Output("Exception = " + ex.Message);
       }
 
       Output("Desinstalador Transporte - End" + iResult);
@@ -136,7 +136,7 @@ namespace DesinstaladorTrasporte
       }
       catch (Exception ex)
       {
-        Output("Exception = " + ex.Message.ToString());
+        Output("Exception = " + ex.Message);
         bRetVal = false;
       }
 
@@ -292,7 +292,7 @@ namespace DesinstaladorTrasporte
           {
             // A failing command is logged and the loop continues with the next one. The disable
             // step failing therefore does not stop the uninstall.
-            Output("Exception = " + ex.Message.ToString());
+            Output("Exception = " + ex.Message);
           }
           finally
           {
@@ -310,7 +310,7 @@ namespace DesinstaladorTrasporte
       }
       catch (Exception ex)
       {
-        Output("Exception = " + ex.Message.ToString());
+        Output("Exception = " + ex.Message);
         bRetVal = false;
       }
 
